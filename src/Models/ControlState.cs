@@ -1,0 +1,8 @@
+namespace EdgePad.Models;
+
+public enum ControlState
+{
+    Idle,
+    ArmedTemporary,
+    ArmedSticky
+}

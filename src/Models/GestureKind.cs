@@ -1,0 +1,10 @@
+namespace EdgePad.Models;
+
+public enum GestureKind
+{
+    None,
+    HorizontalStroke,
+    HorizontalWiggle,
+    VerticalStroke,
+    VerticalBounce
+}

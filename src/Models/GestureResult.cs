@@ -1,0 +1,3 @@
+namespace EdgePad.Models;
+
+public sealed record GestureResult(GestureKind Kind, double NetDelta, double Strength);

@@ -1,0 +1,13 @@
+namespace EdgePad.Models;
+
+public enum HudKind
+{
+    Idle,
+    Armed,
+    Sticky,
+    Scrub,
+    Volume,
+    Brightness,
+    Unavailable,
+    Diagnostic
+}

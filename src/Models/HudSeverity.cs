@@ -1,0 +1,7 @@
+namespace EdgePad.Models;
+
+public enum HudSeverity
+{
+    Info,
+    Warning
+}
