@@ -119,6 +119,31 @@ public sealed class SystemControlLayer
         return SeekAsync(TimeSpan.FromSeconds(Math.Clamp(seconds, -limit, limit)), MaxGestureScrub, preference);
     }
 
+    /// <summary>
+    /// The media session that a fullscreen window plays: the one whose source contains the
+    /// window's process name, else the one whose media title stands in the window title.
+    /// </summary>
+    public async Task<FullscreenMediaWindow?> MatchFullscreenWindowAsync(IntPtr handle, string processName, string title)
+    {
+        var manager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
+        var sessions = manager.GetSessions();
+        if (sessions.FirstOrDefault(session => session.SourceAppUserModelId.Contains(processName, StringComparison.OrdinalIgnoreCase)) is { } byProcess)
+        {
+            return new FullscreenMediaWindow(handle, processName, title, byProcess.SourceAppUserModelId);
+        }
+
+        foreach (var session in sessions)
+        {
+            var mediaTitle = (await session.TryGetMediaPropertiesAsync())?.Title;
+            if (!string.IsNullOrEmpty(mediaTitle) && title.Contains(mediaTitle))
+            {
+                return new FullscreenMediaWindow(handle, processName, title, session.SourceAppUserModelId);
+            }
+        }
+
+        return null;
+    }
+
     private static async Task<ScrubResult> SeekAsync(TimeSpan delta, TimeSpan? maxDelta, MediaSessionPreference? preference)
     {
         var session = await FindSessionAsync(preference);

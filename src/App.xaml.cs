@@ -1,0 +1,5 @@
+namespace EdgePad;
+
+public partial class App : System.Windows.Application
+{
+}
