@@ -136,8 +136,9 @@ public sealed class GestureControllerTests
         using var harness = new Harness();
 
         harness.Controller.OnPinchBrightness(120);
-        Harness.WaitUntil(() => File.ReadAllText(Harness.BrightnessFile).Trim() != "50");
+        Harness.WaitUntil(() => File.ReadAllText(Harness.BrightnessFile).Trim() is not ("50" or ""));
 
+        // A pinch of one wheel unit is 4%.
         Assert.Equal("54", File.ReadAllText(Harness.BrightnessFile).Trim());
     }
 
