@@ -1,6 +1,7 @@
 // Stand-in for Windows.Media.Control (the system media sessions of Windows 10), for the test build:
 // in-memory sessions that a test adds, with the member names and shapes that the app calls.
-// TryChangePlaybackPositionAsync really moves a session's position, within its seek range.
+// TryChangePlaybackPositionAsync really moves a session's position, within its seek range, and
+// answers a moment later.
 namespace Windows.Media.Control;
 
 public enum GlobalSystemMediaTransportControlsSessionPlaybackStatus
@@ -64,17 +65,19 @@ public sealed class GlobalSystemMediaTransportControlsSession(
         return Task.FromResult(new GlobalSystemMediaTransportControlsSessionMediaProperties(title));
     }
 
-    public Task<bool> TryChangePlaybackPositionAsync(long requestedPlaybackPosition)
+    public async Task<bool> TryChangePlaybackPositionAsync(long requestedPlaybackPosition)
     {
         var requested = TimeSpan.FromTicks(requestedPlaybackPosition);
         if (requested < TimeSpan.Zero || requested > endTime)
         {
-            return Task.FromResult(false);
+            return false;
         }
 
         position = requested;
         lastUpdatedTime = DateTimeOffset.Now;
-        return Task.FromResult(true);
+        // The player answers a moment after it has moved, as a real session answers asynchronously.
+        await Task.Delay(100);
+        return true;
     }
 }
 

@@ -110,6 +110,31 @@ public sealed class GestureControllerTests
     }
 
     [Fact]
+    public void LiveVolumeStartedWithoutAKnownLevelAppliesEachMotionOnce()
+    {
+        MMDeviceEnumerator.EndpointReadable = false;
+        MMDeviceEnumerator.EndpointLevel = 0.5f;
+        try
+        {
+            using var harness = new Harness();
+
+            harness.Arm();
+            harness.Controller.OnWheelInput(new WheelInput("GLOBAL", 0, -240, DateTimeOffset.UtcNow));
+            MMDeviceEnumerator.EndpointReadable = true;
+            harness.Controller.OnWheelInput(new WheelInput("GLOBAL", 0, -240, DateTimeOffset.UtcNow));
+            harness.Controller.OnWheelInput(new WheelInput("GLOBAL", 0, -240, DateTimeOffset.UtcNow));
+            Harness.WaitUntil(() => MMDeviceEnumerator.EndpointLevel > 0.57f);
+
+            // Two motions of 240 after the level became readable, each +0.046 and rounded to 0.02.
+            Assert.Equal(0.58, MMDeviceEnumerator.EndpointLevel, 3);
+        }
+        finally
+        {
+            MMDeviceEnumerator.EndpointReadable = true;
+        }
+    }
+
+    [Fact]
     public void VolumeStrokeWithoutEndpointOrVolumeKeysSaysVolumeUnavailable()
     {
         MMDeviceEnumerator.EndpointReadable = false;

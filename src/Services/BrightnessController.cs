@@ -27,7 +27,8 @@ public sealed class BrightnessController
                 var brightness = GetCurrentBrightness();
                 lock (brightnessLock)
                 {
-                    cachedBrightness = brightness;
+                    // A level set meanwhile is newer than this reading.
+                    cachedBrightness ??= brightness;
                 }
             }
             catch { }
@@ -169,16 +170,19 @@ public sealed class BrightnessController
             CreateNoWindow = true
         }) ?? throw new InvalidOperationException("unable to start powershell.exe");
 
-        // Both streams are read to the end before waiting, so a full pipe can't block the child
-        // process. The 3000 ms timeout only starts after the output is closed.
-        var standardOutput = process.StandardOutput.ReadToEnd();
-        var standardError = process.StandardError.ReadToEnd();
+        // Both streams are read while waiting, so a full pipe can't block the child process and a
+        // process that stalls is stopped after 3000 ms.
+        var standardOutputTask = process.StandardOutput.ReadToEndAsync();
+        var standardErrorTask = process.StandardError.ReadToEndAsync();
         process.WaitForExit(3000);
         if (!process.HasExited)
         {
             process.Kill();
             throw new TimeoutException("brightness command timed out");
         }
+
+        var standardOutput = standardOutputTask.Result;
+        var standardError = standardErrorTask.Result;
 
         if (process.ExitCode != 0)
         {

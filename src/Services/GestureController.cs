@@ -59,10 +59,12 @@ public sealed class GestureController
     private double liveScrubAppliedSeconds;
     private double liveScrubScaleSeconds = MinimumScrubPreviewScaleSeconds;
     private bool isLiveScrubWorkerRunning;
+    private int liveScrubGeneration;
     private bool resetNextLiveScrubHud;
     private TimeSpan? lastLiveScrubPosition;
     private bool showLiveScrubPositionWhenSettled;
     private double? liveVolumeBase;
+    private double liveVolumeFallbackDelta;
     private ActiveAction liveAction = ActiveAction.None;
     private bool liveHandledCurrentStroke;
     private int lockedScrubDirection;
@@ -641,6 +643,7 @@ public sealed class GestureController
                 // for.
                 var displaySeconds = liveScrubTargetSeconds;
                 var displayScaleSeconds = liveScrubScaleSeconds;
+                var generation = liveScrubGeneration;
                 var result = await controls.ScrubByAsync(TimeSpan.FromSeconds(seconds), mediaSessionPreference());
                 if (!result.Success)
                 {
@@ -651,7 +654,13 @@ public sealed class GestureController
                     return;
                 }
 
-                liveScrubAppliedSeconds += seconds;
+                // A stroke that ended during the seek has zeroed the totals, so its seek is not
+                // counted against the next ones.
+                if (generation == liveScrubGeneration)
+                {
+                    liveScrubAppliedSeconds += seconds;
+                }
+
                 lastLiveScrubPosition = result.Position;
                 var showPosition = showLiveScrubPositionWhenSettled && result.Position is not null
                     ? FormatTime(result.Position.Value)
@@ -679,9 +688,10 @@ public sealed class GestureController
     {
         if (liveVolumeBase is null)
         {
-            // No base level to work from, so this falls back to the relative path with the whole
-            // running total.
-            HandleVolumeDelta(liveVerticalDelta);
+            // No base level to work from, so this falls back to the relative path with the part of
+            // the running total not yet passed to it.
+            HandleVolumeDelta(liveVerticalDelta - liveVolumeFallbackDelta);
+            liveVolumeFallbackDelta = liveVerticalDelta;
             return;
         }
 
@@ -1016,6 +1026,8 @@ public sealed class GestureController
         resetNextLiveScrubHud = false;
         lastLiveScrubPosition = null;
         liveVolumeBase = null;
+        liveVolumeFallbackDelta = 0;
+        liveScrubGeneration++;
         liveAction = ActiveAction.None;
         liveHandledCurrentStroke = false;
     }
