@@ -776,18 +776,15 @@ public sealed class GestureController
             HudKind.Scrub,
             "SCRUB",
             FormatSigned(seconds, "0", "s"),
-            null,
-            status,
-            null,
-            seconds,
-            scaleSeconds,
-            null,
-            resetProgress));
+            Status: status,
+            Seconds: seconds,
+            ScaleSeconds: scaleSeconds,
+            ResetProgress: resetProgress));
     }
 
     private void ShowScrubPending()
     {
-        showHud(new HudState(HudKind.Scrub, "SCRUB", null, null, null, null, 0));
+        showHud(new HudState(HudKind.Scrub, "SCRUB", Seconds: 0));
     }
 
     private void ShowVolume(double volume)
@@ -868,16 +865,8 @@ public sealed class GestureController
             HudKind.Diagnostic,
             title,
             message,
-            null,
-            null,
-            null,
-            null,
-            null,
-            null,
-            false,
-            DiagnosticOverlayDuration,
-            HudSeverity.Info,
-            true));
+            Duration: DiagnosticOverlayDuration,
+            IsDiagnostic: true));
     }
 
     private void ExitTemporaryModeIfIdle()
