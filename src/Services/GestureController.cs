@@ -528,8 +528,7 @@ public sealed class GestureController
         }
 
         // Events with no motion on either axis are dropped before they touch the running totals.
-        if (Math.Abs(input.HorizontalDelta) <= 0
-            && Math.Abs(input.VerticalDelta) <= 0)
+        if (input.HorizontalDelta == 0 && input.VerticalDelta == 0)
         {
             return;
         }
