@@ -44,9 +44,7 @@ public sealed class BrightnessController
         try
         {
             // Use cached value if available to avoid expensive query
-            var current = CachedBrightness is { } cached
-                ? cached
-                : ReadCurrentBrightness(); // Read and cache on first call
+            var current = CachedBrightness ?? ReadCurrentBrightness(); // Read and cache on first call
             var next = Math.Clamp(current + delta, MinimumBrightness, MaximumBrightness);
             SetBrightness(next);
             lock (brightnessLock)
