@@ -175,7 +175,7 @@ public partial class SettingsWindow : Window
         CalibrationStatusText.Text = calibrationService.StatusText();
         CalibrationRecommendationText.Text = calibrationService.RecommendationText();
         CalibrationProgressText.Text = calibrationService.IsRunning
-            ? $"{calibrationService.ValidSampleCount}/3 accepted strokes"
+            ? $"{calibrationService.ValidSampleCount}/{CalibrationService.RequiredValidSamples} accepted strokes"
             : calibrationService.Recommendation is null
                 ? "Calibration records scrub strokes without changing media."
                 : "Apply the recommendation to update sensitivity and scrub speed.";

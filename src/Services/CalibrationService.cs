@@ -4,7 +4,7 @@ namespace EdgePad.Services;
 
 public sealed class CalibrationService
 {
-    private const int RequiredValidSamples = 3;
+    public const int RequiredValidSamples = 3;
     private const double DominanceRatio = 2;
     private const double MinimumNetToAbsoluteRatio = 0.55;
     private const double MinimumNetDelta = 30;
